@@ -66,8 +66,9 @@ namespace CalriNex.Tests
             Clic("_guardar", esperar: "filas");
             Assert.StartsWith("fac.dbf: 3 filas, 3 nuevas; cli.dbf: 3 filas, 3 nuevas.", Resultado);
             Assert.Contains("\"lotes\":1,", _portal.Guardado("demo-centro", "recibido.json"));
-            var con = Configuracion.Cargar().Conexiones.Single();
-            Assert.Equal(("DEMO-CENTRO", carpeta, _portal.Url), (con.Codigo, con.Carpeta, Configuracion.Cargar().Servidor));
+            var cfg = Configuracion.Cargar();
+            var con = cfg.Conexiones.Single();
+            Assert.Equal(("DEMO-CENTRO", carpeta, _portal.Url), (con.Codigo, con.Carpeta, cfg.Servidor));
             Assert.Equal(new[] { "Centro · " + carpeta }, Lista);
             Assert.Equal("Conector: Demo SA · sucursal Centro · cada 5 min", Control<Label>("_conector").Text);
 
