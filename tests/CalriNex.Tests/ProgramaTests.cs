@@ -124,6 +124,9 @@ namespace CalriNex.Tests
             Assert.False(Directory.Exists(vieja));
             Assert.Equal("", Entorno.Correr(home, "--unificar").Salida);
             Assert.Equal("VIEJO-1", Configuracion.CargarDe(Path.Combine(home, "config.json")).Conexiones[0].Codigo);
+            Json.Escribir(Path.Combine(home, "config.json"), new Configuracion());   // el usuario la quita
+            Assert.Equal("", Entorno.Correr(home, "--unificar").Salida);   // la copia aparcada no vuelve
+            Assert.Empty(Configuracion.CargarDe(Path.Combine(home, "config.json")).Conexiones);
         }
 
         [Fact]

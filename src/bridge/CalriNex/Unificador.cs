@@ -31,6 +31,7 @@ namespace CalriNex
                 foreach (var d in Directory.GetDirectories(padre, "CalriNex*"))
                 {
                     if (string.Equals(d.TrimEnd('\\'), Rutas.Base.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) continue;
+                    if (d.IndexOf(".unificada", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                     var viejo = Configuracion.CargarDe(Path.Combine(d, "config.json"));
                     if (viejo == null) continue;
 
