@@ -152,10 +152,10 @@ namespace CalriNex
             }
             panel.Controls.Add(new Label { Text = "Velronor Conector", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 17F), AutoSize = true, Location = new Point(92, 14), BackColor = Marino });
             panel.Controls.Add(new Label { Text = "Conector para Lince · sube las ventas de esta sucursal a Velronor", ForeColor = Rosa, Font = new Font("Segoe UI", 9.5F), AutoSize = true, Location = new Point(95, 50), BackColor = Marino });
-            var ia = Imagen("logo-weldemex.png");
-            if (ia != null)
+            var logoWeldemex = Imagen("logo-weldemex.png");
+            if (logoWeldemex != null)
             {
-                panel.Controls.Add(new PictureBox { Image = ia, SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(606, 12, 76, 64), BackColor = Color.White, Padding = new Padding(6) });
+                panel.Controls.Add(new PictureBox { Image = logoWeldemex, SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(606, 12, 76, 64), BackColor = Color.White, Padding = new Padding(6) });
             }
             return panel;
         }
@@ -298,21 +298,21 @@ namespace CalriNex
             {
                 string error;
                 ConfigConector c = Motor.Probar(_servidor.Text.Trim(), _codigo.Text.Trim(), out error);
-                string carpeta = ValidarCarpeta();
+                string problema = ValidarCarpeta();
                 if (c == null)
                 {
                     Mostrar(error, true);
                     return;
                 }
-                Mostrar("Conexión correcta: " + c.Empresa + " · sucursal " + c.Sucursal + " · cada " + c.IntervaloMinutos + " min" + (c.SoloEnsayo ? " · EN ENSAYO (no guarda)" : "") + (carpeta == null ? ". La carpeta de Lince está bien." : ". Pero: " + carpeta), carpeta != null);
+                Mostrar("Conexión correcta: " + c.Empresa + " · sucursal " + c.Sucursal + " · cada " + c.IntervaloMinutos + " min" + (c.SoloEnsayo ? " · EN ENSAYO (no guarda)" : "") + (problema == null ? ". La carpeta de Lince está bien." : ". Pero: " + problema), problema != null);
             }
             finally { Cursor = Cursors.Default; }
         }
 
         void Guardar()
         {
-            string carpeta = ValidarCarpeta();
-            if (carpeta != null) { Mostrar(carpeta, true); return; }
+            string problema = ValidarCarpeta();
+            if (problema != null) { Mostrar(problema, true); return; }
             string error;
             ConfigConector c = Motor.Probar(_servidor.Text.Trim(), _codigo.Text.Trim(), out error);
             if (c == null) { Mostrar(error, true); return; }

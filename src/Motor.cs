@@ -88,11 +88,11 @@ namespace CalriNex
         static Vuelta EjecutarTodas(bool forzar, int? soloConexion)
         {
             var cfg = Configuracion.Cargar();
-            var hechas = cfg.Completas.Where(c => !soloConexion.HasValue || c.Id == soloConexion.Value).ToList();
-            if (hechas.Count == 0)
+            var conexiones = cfg.Completas.Where(c => !soloConexion.HasValue || c.Id == soloConexion.Value).ToList();
+            if (conexiones.Count == 0)
                 return new Vuelta { Configurado = false, Mensaje = "Esperando configuración: falta el código de conexión o la carpeta de Lince." };
 
-            var res = hechas.Select(c => (Conexion: c, V: EjecutarUna(cfg.Servidor, c, forzar))).ToList();
+            var res = conexiones.Select(c => (Conexion: c, V: EjecutarUna(cfg.Servidor, c, forzar))).ToList();
             if (res.Count == 1)
                 return res[0].V;
 
@@ -150,9 +150,9 @@ namespace CalriNex
                     // pasado ForzarCada desde la última subida, no se vuelve a subir.
                     var firma = string.Join("|", config.Tablas.Select(t => DbfLector.Huella(carpeta, t.Archivo)))
                               + $"|E{config.SoloEnsayo}|C{config.CargaCompleta}";
-                    var sinCambios = !DateTime.TryParse(estado.UltimaSubida, out var ultima)
+                    var vencida = !DateTime.TryParse(estado.UltimaSubida, out var ultima)
                                      || DateTime.Now - ultima > ForzarCada;
-                    if (!forzar && !sinCambios && firma == estado.FirmaSubida)
+                    if (!forzar && !vencida && firma == estado.FirmaSubida)
                     {
                         v.Ok = true;
                         v.Mensaje = "Sin cambios en el sistema desde la última subida.";
