@@ -292,7 +292,7 @@ namespace CalriNex
 
         static string CarpetaDelServicio()
         {
-            using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\CalriNex"))
+            using (var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + Rutas.Servicio))
             {
                 var ruta = k?.GetValue("ImagePath") as string;
                 if (string.IsNullOrEmpty(ruta)) return null;
@@ -304,7 +304,7 @@ namespace CalriNex
         // ejecutable, salvo este mismo proceso.
         static void Detener(string exeDestino)
         {
-            using (var sc = new ServiceController("CalriNex"))
+            using (var sc = new ServiceController(Rutas.Servicio))
             {
                 if (sc.Status != ServiceControllerStatus.Stopped)
                 {
@@ -328,7 +328,7 @@ namespace CalriNex
 
         static void Arrancar()
         {
-            using (var sc = new ServiceController("CalriNex"))
+            using (var sc = new ServiceController(Rutas.Servicio))
             {
                 if (sc.Status == ServiceControllerStatus.Running) return;
                 sc.Start();
@@ -380,7 +380,7 @@ namespace CalriNex
                     && inicio.ToUniversalTime() >= desde.AddSeconds(-2))
                 {
                     Thread.Sleep(10000);
-                    using (var sc = new ServiceController("CalriNex"))
+                    using (var sc = new ServiceController(Rutas.Servicio))
                         return sc.Status == ServiceControllerStatus.Running;
                 }
             }

@@ -201,7 +201,7 @@ namespace CalriNex
         void Cargar(int? elegir = null)
         {
             _cfg = Configuracion.Cargar();
-            _servidor.Text = _cfg.Servidor ?? "https://portal.example";
+            _servidor.Text = _cfg.Servidor ?? Rutas.ServidorPorDefecto;
             if (_cfg.Conexiones.Count == 0) _cfg.Nueva();
             _carpeta.Items.Clear();
             foreach (string c in Detector.CarpetasLince()) _carpeta.Items.Add(c);
@@ -355,14 +355,14 @@ namespace CalriNex
 
         void Mostrar(string texto, bool error)
         {
-            _resultado.ForeColor = error ? Rojo : Color.FromArgb(15, 23, 42);
+            _resultado.ForeColor = error ? Rojo : Marino;
             _resultado.Text = texto;
         }
 
         // ------------------------------ estado y servicio de Windows
 
         static ServiceController Servicio() =>
-            ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "CalriNex");
+            ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Rutas.Servicio);
 
         // El servicio lo instala el instalador: esto solo verifica y lo inicia, sin cerrar la ventana.
         void AsegurarServicio()

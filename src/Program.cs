@@ -30,7 +30,7 @@ namespace CalriNex
                 AttachConsole(-1);
 
                 var cfg = Configuracion.Cargar();
-                cfg.Servidor = Arg("--servidor") ?? cfg.Servidor ?? "https://portal-conector.example";
+                cfg.Servidor = Arg("--servidor") ?? cfg.Servidor ?? Rutas.ServidorPorDefecto;
 
                 var codigoA = Arg("--codigo");
                 var carpetaA = Arg("--carpeta") ?? Detector.CarpetasLince().FirstOrDefault(d =>
@@ -109,7 +109,7 @@ namespace CalriNex
 
         public ServicioBridge()
         {
-            ServiceName = "CalriNex";
+            ServiceName = Rutas.Servicio;
             CanStop = true;
             CanShutdown = true;
             AutoLog = false;

@@ -88,7 +88,7 @@ namespace CalriNex
                 if (raiz == null) yield break;
                 foreach (var nombre in raiz.GetSubKeyNames())
                 {
-                    if (string.Equals(nombre, "CalriNex", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (string.Equals(nombre, Rutas.Servicio, StringComparison.OrdinalIgnoreCase)) continue;
                     string r;
                     using (var k = raiz.OpenSubKey(nombre)) r = k?.GetValue("ImagePath") as string;
                     if (r == null || r.IndexOf("CalriNex.exe", StringComparison.OrdinalIgnoreCase) < 0) continue;
