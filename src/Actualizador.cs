@@ -168,7 +168,7 @@ namespace CalriNex
             var res = new ResultadoActualizacion { Id = id, Conexion = conexion, Version = version };
 
             var carpeta = CarpetaDelServicio();
-            String anteriorVer = null;
+            string anteriorVer = null;
             try
             {
                 if (carpeta == null) throw new Exception("No se encontró el servicio CalriNex.");

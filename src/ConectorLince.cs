@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
-using System.Windows.Forms;
 
 namespace CalriNex
 {
@@ -280,7 +277,9 @@ namespace CalriNex
                 List<string> faltan = pedida.Columnas.Where(c => !campos.ContainsKey(c)).ToList();
                 if (faltan.Count > 0) throw new InvalidDataException(pedida.Archivo + " no tiene las columnas " + string.Join(", ", faltan) + ".");
 
-                var (offs, largs, tipos) = (pedida.Columnas.Select(c => campos[c].offset).ToArray(), pedida.Columnas.Select(c => campos[c].largo).ToArray(), pedida.Columnas.Select(c => campos[c].tipo).ToArray());
+                var offs = pedida.Columnas.Select(c => campos[c].offset).ToArray();
+                var largs = pedida.Columnas.Select(c => campos[c].largo).ToArray();
+                var tipos = pedida.Columnas.Select(c => campos[c].tipo).ToArray();
 
                 // Índice de la columna de fecha, si hay "desde" y la columna se pidió:
                 // con eso se descarta fila por fila lo anterior.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -149,14 +150,14 @@ namespace CalriNex
         public static T Leer<T>(string ruta) where T : class
         {
             // Un archivo dañado no debe tumbar a quien lo lee.
-            try { if (!File.Exists(ruta)) return default(T); using (var f = File.OpenRead(ruta)) return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).ReadObject(f); }
+            try { if (!File.Exists(ruta)) return default(T); using (var f = File.OpenRead(ruta)) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(f); }
             catch { return default(T); }
         }
         public static void Escribir<T>(string ruta, T obj)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ruta));
             var temp = ruta + ".tmp";
-            using (var f = File.Create(temp)) new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).WriteObject(f, obj);
+            using (var f = File.Create(temp)) new DataContractJsonSerializer(typeof(T)).WriteObject(f, obj);
             if (File.Exists(ruta)) File.Replace(temp, ruta, null); else File.Move(temp, ruta);
         }
 
@@ -165,9 +166,9 @@ namespace CalriNex
         // envía como bytes.
         public static byte[] Serializar<T>(T obj)
         {
-            using (var m = new System.IO.MemoryStream())
+            using (var m = new MemoryStream())
             {
-                new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).WriteObject(m, obj);
+                new DataContractJsonSerializer(typeof(T)).WriteObject(m, obj);
                 return m.ToArray();
             }
         }
@@ -176,8 +177,8 @@ namespace CalriNex
         {
             try
             {
-                using (var m = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(texto ?? "")))
-                    return (T)new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T)).ReadObject(m);
+                using (var m = new MemoryStream(Encoding.UTF8.GetBytes(texto ?? "")))
+                    return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(m);
             }
             catch { return null; }
         }

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -91,15 +89,13 @@ namespace CalriNex
 
             _guardar.SetBounds(24, y, 220, 34);
             Controls.Add(_guardar);
-            Label srvLbl = new Label { Text = "Servidor", ForeColor = Gris, AutoSize = true, Location = new Point(270, y + 9) };
-            Controls.Add(srvLbl);
+            Controls.Add(new Label { Text = "Servidor", ForeColor = Gris, AutoSize = true, Location = new Point(270, y + 9) });
             _servidor.SetBounds(330, y + 5, 346, 26);
             _servidor.ForeColor = Gris;
             Controls.Add(_servidor);
             y += 52;
 
-            Label linea = new Label { BorderStyle = BorderStyle.Fixed3D, Location = new Point(24, y), Size = new Size(652, 2) };
-            Controls.Add(linea);
+            Controls.Add(new Label { BorderStyle = BorderStyle.Fixed3D, Location = new Point(24, y), Size = new Size(652, 2) });
             y += 14;
 
             Controls.Add(Titulo("Estado", 24, y));
@@ -328,9 +324,8 @@ namespace CalriNex
             _cfg.Guardar();
             Registro.Info($"Configuración guardada: Lince {_actual.Id} · {c.Empresa} · sucursal {c.Sucursal} · carpeta {_actual.Carpeta}.");
             AsegurarServicio();
-            int guardado = _actual.Id;
             Mostrar("Guardado. " + c.Empresa + " · sucursal " + c.Sucursal + ". Hago la primera sincronización…", false);
-            Sincronizar(guardado);
+            Sincronizar(_actual.Id);
         }
 
         void Sincronizar(int? soloConexion = null)
@@ -340,14 +335,13 @@ namespace CalriNex
             _resultado.Text = "Sincronizando… (la primera vez manda todo el historial y puede tardar unos minutos)";
             Task.Run(() => Motor.Ejecutar(true, soloConexion)).ContinueWith(t =>
             {
-                BeginInvoke(new System.Action(() =>
+                BeginInvoke(new Action(() =>
                 {
                     _sincronizar.Enabled = _guardar.Enabled = true;
                     Cursor = Cursors.Default;
                     Motor.Vuelta v = t.IsFaulted ? new Motor.Vuelta { Mensaje = t.Exception?.GetBaseException().Message } : t.Result;
                     Mostrar(v.Mensaje, !v.Ok);
-                    int? actual = _actual?.Id;
-                    Cargar(actual);
+                    Cargar(_actual?.Id);
                     Mostrar(v.Mensaje, !v.Ok);
                 }));
             });

@@ -90,7 +90,7 @@ namespace CalriNex
                 try
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                        System.Windows.Forms.Application.ExecutablePath) { Verb = "runas", UseShellExecute = true });
+                        Application.ExecutablePath) { Verb = "runas", UseShellExecute = true });
                 }
                 catch { }
                 return 0;
