@@ -8,8 +8,8 @@ namespace CalriNex
     /// <summary>
     /// Lo que hay que hacer al pasar a la versión con conexiones múltiples:
     ///
-    ///   * Las carpetas sueltas C:\CalriNex2, C:\CalriNex3… que
-    ///     instaló el conector de antes pasan a ser CONEXIONES de este mismo
+    ///   * Las carpetas sueltas CalriNex2, CalriNex3… junto a la de datos, que
+    ///     instaló el conector de antes, pasan a ser CONEXIONES de este mismo
     ///     conector.
     ///   * Los servicios que hubieran instalado esas copias se retiran, y las
     ///     copias se aparcan con otro nombre.
