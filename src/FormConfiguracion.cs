@@ -335,6 +335,7 @@ namespace CalriNex
             _resultado.Text = "Sincronizando… (la primera vez manda todo el historial y puede tardar unos minutos)";
             Task.Run(() => Motor.Ejecutar(true, soloConexion)).ContinueWith(t =>
             {
+                if (IsDisposed) return;   // la ventana se cerró mientras sincronizaba
                 BeginInvoke(new Action(() =>
                 {
                     _sincronizar.Enabled = _guardar.Enabled = true;

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using Xunit;
 
 namespace CalriNex.Tests
@@ -124,6 +127,22 @@ namespace CalriNex.Tests
             Clic("_probar");
             Assert.Equal("Conexión correcta: Demo SA · sucursal Norte · cada 15 min · EN ENSAYO (no guarda). Pero: La carpeta " + Entorno.Muestra + " ya está configurada en otro Lince de esta PC.", Resultado);
             Assert.Single(Configuracion.Cargar().Conexiones);
+        }
+
+        [Fact]
+        public void CerrarMientrasSincroniza()
+        {
+            ConfigurarCentro();
+            Abrir();
+            Exception perdida = null;
+            EventHandler<UnobservedTaskExceptionEventArgs> ver = (s, e) => perdida = e.Exception.GetBaseException();
+            TaskScheduler.UnobservedTaskException += ver;
+            Clic("_sincronizar");
+            _form.Close();
+            Entorno.Esperar(() => _portal.Guardado("demo-centro", "recibido.json").Contains("\"lotes\":1,"), 60);
+            for (int i = 0; i < 20; i++) { Thread.Sleep(100); GC.Collect(); GC.WaitForPendingFinalizers(); }
+            TaskScheduler.UnobservedTaskException -= ver;
+            Assert.Null(perdida);
         }
     }
 }
